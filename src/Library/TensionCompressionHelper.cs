@@ -131,8 +131,7 @@ namespace GALDALOR.Sesam.TensionCompression.Library {
                         return false;
                     }
                 }
-                File.Copy(resultFile, Path.Combine(dataDirectory, "TcSlave" + loadCase + ".sin"),
-                 true);
+                File.Copy(resultFile, SlaveResultFile(dataDirectory, loadCase), true);
             }
             logMessageIfOperationFailed = null;
             return true;
@@ -144,7 +143,7 @@ namespace GALDALOR.Sesam.TensionCompression.Library {
             InterpretControlData controlData = readAndSplitFemFile.TheControlData;
             slaveFiles = new Dictionary<Int32, String>();
             foreach (Int32 loadCase in controlData.TcLoadCases) {
-                slaveFiles[loadCase] = Path.Combine(dataDirectory, "TcSlave" + loadCase + ".sin");
+                slaveFiles[loadCase] = SlaveResultFile(dataDirectory, loadCase);
             }
             masterSinFile = String.Empty;
             String resultFile = Path.Combine(dataDirectory, controlData.ResultFileName);
@@ -175,6 +174,10 @@ namespace GALDALOR.Sesam.TensionCompression.Library {
                 Directory.Delete(analysisPathAndName, true);
             }
             return true;
+        }
+
+        private static String SlaveResultFile(String dataDirectory, Int32 loadCase) {
+            return Path.Combine(dataDirectory, "TcSlave" + loadCase + ".sin");
         }
 
         private static List<Int32> ElementsWithWrongForce(String resultFile, Int32 loadCase,
