@@ -10,9 +10,12 @@ namespace GALDALOR.Sesam.TensionCompression.Library {
         }
 
         public InterpretControlData TheControlData { get; }
-        public Boolean TensionCompressionAnalysis { get; private set; }
         public List<Int32> TensionOnlyElements { get; } = new List<Int32>();
         public List<Int32> CompressionOnlyElements { get; } = new List<Int32>();
+
+        public Boolean TensionCompressionAnalysis {
+            get { return TensionOnlyElements.Count + CompressionOnlyElements.Count > 0; }
+        }
         public FemFile TheOutputModelFile { get; private set; }
 
         public void ExecuteSplit() {
@@ -28,7 +31,6 @@ namespace GALDALOR.Sesam.TensionCompression.Library {
                     }
                 }
             }
-            TensionCompressionAnalysis = TensionOnlyElements.Count + CompressionOnlyElements.Count > 0;
             if (TensionCompressionAnalysis) {
                 TheOutputModelFile = new FemFile(Path.Combine(TheControlData.FolderPath,
                  "TcSplit" + TheControlData.FemFileName));
