@@ -148,7 +148,7 @@ namespace GALDALOR.Sesam.TensionCompression.Library {
             masterSinFile = String.Empty;
             String resultFile = Path.Combine(dataDirectory, controlData.ResultFileName);
             if (File.Exists(resultFile)) {
-                masterSinFile = "Tc" + controlData.ResultFileName;
+                masterSinFile = WorkingCopyName(controlData);
                 File.Copy(resultFile, Path.Combine(dataDirectory, masterSinFile), true);
             }
         }
@@ -156,7 +156,7 @@ namespace GALDALOR.Sesam.TensionCompression.Library {
         public static Boolean SetFinalResultFileName(ReadAndSplitFemFile readAndSplitFemFile) {
             InterpretControlData controlData = readAndSplitFemFile.TheControlData;
             try {
-                File.Move(Path.Combine(controlData.FolderPath, "Tc" + controlData.ResultFileName),
+                File.Move(Path.Combine(controlData.FolderPath, WorkingCopyName(controlData)),
                  Path.Combine(controlData.FolderPath, controlData.ResultFileName), true);
                 return true;
             }
@@ -174,6 +174,10 @@ namespace GALDALOR.Sesam.TensionCompression.Library {
                 Directory.Delete(analysisPathAndName, true);
             }
             return true;
+        }
+
+        private static String WorkingCopyName(InterpretControlData controlData) {
+            return "Tc" + controlData.ResultFileName;
         }
 
         private static String SlaveResultFile(String dataDirectory, Int32 loadCase) {
